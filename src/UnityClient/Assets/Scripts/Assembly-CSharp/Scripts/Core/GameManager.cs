@@ -157,6 +157,7 @@ public class GameManager : Singleton<GameManager> {
     Messenger.AddListener<object>("playerLockDidChange", OnPlayerLockDidChange);
     Messenger.AddListener<GameGui.Sound>("homeSfx", OnHomeSfx);
     Messenger.AddListener<object>("playerWillChangeZone", OnPlayerWillChangeZone);
+    Messenger.AddListener<string>("loadingMessageChanged", OnLoadingMessageChanged);
   }
 
   private void State(GameState newState) {
