@@ -123,6 +123,10 @@ public class Servers {
           }
         }
       } catch (IOException) {
+      } finally {
+        lock (this.players) {
+          this.players.Remove(player);
+        }
       }
     }
   }

@@ -38,6 +38,7 @@ public class ServerManager : Singleton<ServerManager> {
     if (this.client != null) {
       this.client.Close();
       this.client = null;
+      this.received = "";
     }
   }
 
