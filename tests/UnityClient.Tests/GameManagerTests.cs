@@ -128,7 +128,16 @@ public class GameManagerTests {
     this.Listen("authenticationError");
     game.LoginAsUser("bob", "wrong");
     game.RegisterAsUser("");
-    Assert.Equal(new[] { "authenticationError: Wrong name, password or token.", "authenticationError: Please enter a name." }, this.heard);
+    int port = FreePort();
+    HttpListener blank = new HttpListener();
+    blank.Prefixes.Add("http://localhost:" + port + "/");
+    blank.Start();
+    PlayerPrefs.SetString("gateway", "http://localhost:" + port);
+    foreach (string body in new[] { "", "<html>" }) {
+      blank.BeginGetContext(result => blank.EndGetContext(result).Response.Close(System.Text.Encoding.UTF8.GetBytes(body), false), null);
+      game.LoginAsUser("bob", "secret");
+    }
+    Assert.Equal(new[] { "authenticationError: Wrong name, password or token.", "authenticationError: Please enter a name." }.Concat(Enumerable.Repeat("authenticationError: Oops - there was an unknown error. Please try again!", 2)), this.heard);
     Assert.Equal(State.Inactive, game.state);
 
     PlayerPrefs.SetString("gateway", "http://localhost:" + FreePort());

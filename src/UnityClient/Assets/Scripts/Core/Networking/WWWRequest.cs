@@ -33,8 +33,11 @@ public abstract class WWWRequest : MonoBehaviour {
 
   private void OnRequestFinished(HTTPRequest request, HTTPResponse response) {
     if (response != null) {
-      this.response = JsonConvert.DeserializeObject<WWWResponse>(response.DataAsText);
-      this.error = this.response.GetString("error");
+      try {
+        this.response = JsonConvert.DeserializeObject<WWWResponse>(response.DataAsText);
+      } catch (JsonException) {
+      }
+      this.error = (this.response != null) ? this.response.GetString("error") : null;
     } else {
       this.error = request.Exception.Message;
     }
